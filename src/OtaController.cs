@@ -494,11 +494,11 @@ namespace Weltavia.OTA.Library
                     throw new OtaFailureException(OtaFailure.Cancelled);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OtaFailureException) && !(ex is OperationCanceledException))
             {
                 Log.Warn("Failed to reboot to bootloader, " + ex.Message);
-                // Every failure in this block, the Cancelled one thrown just above included, is
-                // reported as UnknownError.
+                // Other failures in this block are reported as UnknownError; a cancel passes
+                // through.
                 throw new OtaFailureException(OtaFailure.UnknownError);
             }
             finally
@@ -653,6 +653,8 @@ namespace Weltavia.OTA.Library
                     {
                         Progress(this, new OtaProgressEventArgs(OtaStatus.EnterBootloader));
                         RebootToBootloader(dfu);
+                        Progress(this, new OtaProgressEventArgs(OtaStatus.ConnectDelay));
+                        cancellationToken.WaitHandle.WaitOne(dfu.Options.DelayAfterDisconnect);
                         CheckCancellation(cancellationToken);
                     }
                 }
@@ -687,7 +689,7 @@ namespace Weltavia.OTA.Library
                 else
                 {
                     // send a start upgrade request -> OTA_START(0x10), OTA_IMAGE_TYPE(0x00 1 stack 0 application)
-                    WriteData(dfu.CharacteristicControl, new byte[] { (byte)(file.Image.Type == OtaFirmwareImageType.Stack ? 0x10 : 0x11) }, WriteType.WithRequest);
+                    WriteData(dfu.CharacteristicControl, new byte[] { (byte)(file.Image.Type == OtaFirmwareImageType.Stack ? 0x11 : 0x10) }, WriteType.WithRequest);
                 }
                 CheckCancellation(cancellationToken);
 

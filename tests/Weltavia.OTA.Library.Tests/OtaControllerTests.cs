@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -55,6 +56,7 @@ namespace Weltavia.OTA.Library.Tests
 
             Assert.True(completed.Success);
             Assert.True(device.Activated);
+            Assert.Equal(0, device.ImageType);
             Assert.Equal(Padded(file, 244), device.Firmware);
             Assert.Contains(progress, e => e.Status == OtaStatus.EnterBootloader);
             var last = progress.Last(e => e.Status == OtaStatus.TransmitFirmware);
@@ -75,6 +77,31 @@ namespace Weltavia.OTA.Library.Tests
             Assert.Equal(0, device.ImageType);
             Assert.Equal(Padded(file, 20), device.Firmware);
             Assert.Contains(progress, e => e.Status == OtaStatus.EnterBootloader);
+        }
+
+        [Fact]
+        public void StackImageUpdateStartsAStackImage()
+        {
+            var device = Device(new OtaServiceDefinition());
+
+            controller.Update(device.Application, FirmwareFile(100, OtaFirmwareImageType.Stack));
+
+            Assert.True(device.Activated);
+            Assert.Equal(1, device.ImageType);
+        }
+
+        [Fact]
+        public void ConnectDelayFollowsEnterBootloaderAndWaits()
+        {
+            var device = Device(new OtaServiceDefinition());
+            var stopwatch = Stopwatch.StartNew();
+
+            controller.Update(device.Application, FirmwareFile(100), new OtaOptions { DelayAfterDisconnect = 300 });
+
+            Assert.True(completed.Success);
+            Assert.True(stopwatch.ElapsedMilliseconds >= 300);
+            var statuses = progress.Select(e => e.Status).ToList();
+            Assert.Equal(OtaStatus.ConnectDelay, statuses[statuses.IndexOf(OtaStatus.EnterBootloader) + 1]);
         }
 
         [Fact]
@@ -129,6 +156,22 @@ namespace Weltavia.OTA.Library.Tests
             Assert.Equal(OtaFailure.Cancelled, completed.Failure);
             Assert.Equal(244, device.Firmware.Length);
             Assert.False(device.Activated);
+        }
+
+        [Fact]
+        public void CancelWhileRebootingEndsAsCancelled()
+        {
+            var device = Device(new OtaServiceDefinition());
+            var cancellation = new CancellationTokenSource();
+            controller.Progress += (sender, e) =>
+            {
+                if (e.Status == OtaStatus.EnterBootloader) cancellation.Cancel();
+            };
+
+            Assert.Throws<OperationCanceledException>(() => controller.Update(device.Application, FirmwareFile(100), null, cancellation.Token));
+
+            Assert.Equal(OtaFailure.Cancelled, completed.Failure);
+            Assert.False(device.InBootloader);
         }
 
         [Fact]
