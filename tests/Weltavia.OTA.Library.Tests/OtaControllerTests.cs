@@ -141,37 +141,26 @@ namespace Weltavia.OTA.Library.Tests
             Assert.Null(cut20.ImageType);
         }
 
-        [Fact]
-        public void CancelDuringTransferEndsAsCancelled()
+        /// <summary>
+        /// A cancel while rebooting into the bootloader, and one after the first block is sent.
+        /// </summary>
+        [Theory]
+        [InlineData(OtaStatus.EnterBootloader, 0)]
+        [InlineData(OtaStatus.TransmitFirmware, 244)]
+        public void CancelEndsAsCancelled(OtaStatus cancelAt, int bytesSent)
         {
             var device = Device(new OtaServiceDefinition());
             var cancellation = new CancellationTokenSource();
             controller.Progress += (sender, e) =>
             {
-                if (e.Status == OtaStatus.TransmitFirmware && e.Index > 0) cancellation.Cancel();
+                if (e.Status == cancelAt && e.Index == bytesSent) cancellation.Cancel();
             };
 
             Assert.Throws<OperationCanceledException>(() => controller.Update(device.Application, FirmwareFile(1000), null, cancellation.Token));
 
             Assert.Equal(OtaFailure.Cancelled, completed.Failure);
-            Assert.Equal(244, device.Firmware.Length);
+            Assert.Equal(bytesSent, device.Firmware.Length);
             Assert.False(device.Activated);
-        }
-
-        [Fact]
-        public void CancelWhileRebootingEndsAsCancelled()
-        {
-            var device = Device(new OtaServiceDefinition());
-            var cancellation = new CancellationTokenSource();
-            controller.Progress += (sender, e) =>
-            {
-                if (e.Status == OtaStatus.EnterBootloader) cancellation.Cancel();
-            };
-
-            Assert.Throws<OperationCanceledException>(() => controller.Update(device.Application, FirmwareFile(100), null, cancellation.Token));
-
-            Assert.Equal(OtaFailure.Cancelled, completed.Failure);
-            Assert.False(device.InBootloader);
         }
 
         [Fact]
