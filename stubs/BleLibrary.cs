@@ -68,11 +68,6 @@ namespace Arendi.BleLibrary
         {
             return StringComparer.OrdinalIgnoreCase.GetHashCode(value);
         }
-
-        public override string ToString()
-        {
-            return value;
-        }
     }
 
     /// <summary>
