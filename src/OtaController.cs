@@ -532,8 +532,9 @@ namespace Weltavia.OTA.Library
                             // At least 8 bytes are needed to read the 4-byte id at index 4.
                             if (manInfo != null && manInfo.CompanyData.Length >= 8)
                             {
-                                // compare unique device Id of App and Bootloader (4 bytes starting with index 4)
-                                if (BufferAccess.ReadUInt32LittleEndian(manInfo.CompanyData, 4) == dfu.SystemInfo.DeviceUniqueId)
+                                // compare unique device Id of App and Bootloader (4 bytes starting with index 4);
+                                // without system info there is no Id, so the first bootloader found is taken
+                                if (dfu.SystemInfo == null || BufferAccess.ReadUInt32LittleEndian(manInfo.CompanyData, 4) == dfu.SystemInfo.DeviceUniqueId)
                                 {
                                     // found!
                                     dfuPeripheral = args.Peripheral;

@@ -122,6 +122,20 @@ namespace Weltavia.OTA.Library.Tests
         }
 
         [Fact]
+        public void ApplicationWithoutSystemInfoIsRebootedAndItsBootloaderFound()
+        {
+            var uuids = new OtaServiceDefinition { CharacteristicSystemInfoUuid = null };
+            var device = Device(uuids);
+            var file = FirmwareFile(50);
+
+            controller.Update(device.Application, file, new OtaOptions { ServiceDefinition = uuids });
+
+            Assert.True(completed.Success);
+            Assert.True(device.Activated);
+            Assert.Equal(Padded(file, 20), device.Firmware);
+        }
+
+        [Fact]
         public void FailuresAreReportedByCompletedAndThrown()
         {
             var stDevice = Device(new OtaServiceDefinition(OtaVariant.St), st: true);
