@@ -560,10 +560,15 @@ namespace Weltavia.OTA.Library
 
                     // wait for device to reconnect
                     int index = WaitHandle.WaitAny(new WaitHandle[] { dfuPeripheralFound, dfu.CancellationToken.WaitHandle }, connectTimeout);
-                    if (index == WaitHandle.WaitTimeout || index == 1)
+                    if (index == WaitHandle.WaitTimeout)
                     {
                         Log.Warn("Device in OTA mode not found!");
                         throw new OtaFailureException(OtaFailure.UnknownError);
+                    }
+                    else if (index == 1)
+                    {
+                        Log.Info("Cancelled");
+                        throw new OtaFailureException(OtaFailure.Cancelled);
                     }
                 }
                 finally
@@ -752,7 +757,7 @@ namespace Weltavia.OTA.Library
                         }
                         else
                         {
-                            Task.Delay(2000, cancellationToken).Wait();
+                            Task.Delay(2000, cancellationToken).Wait(cancellationToken);
                         }
                         bytesTransferred = length;
                     }
