@@ -765,7 +765,7 @@ namespace Weltavia.OTA.Library
                     WriteData(dfu.CharacteristicData, data, WriteType.WithRequest);  // withoutResponse custom start (17bytes max.), ST PUT operation same as @withResponse
 
                     // Notify
-                    int throughput = (int)((double)offset / Math.Max(0.001, (DateTime.UtcNow - startTime).TotalSeconds));
+                    int throughput = (int)(offset / Math.Max(0.001, (DateTime.UtcNow - startTime).TotalSeconds));
                     Progress(this, new OtaProgressEventArgs(OtaStatus.TransmitFirmware, (int)offset, dfu.FirmwareImage.Firmware.Length, throughput));
 
                     Task.Delay(dfu.Options.DelayAfterPacket).Wait();

@@ -29,9 +29,9 @@ namespace Weltavia.OTA.Library
         {
             // Requires data to hold at least offset + 3 bytes, otherwise IndexOutOfRangeException.
             // Example: bytes 1, 2, 3 give "1.2.3".
-            Major = (byte)data[offset];
-            Minor = (byte)data[offset + 1];
-            Subversion = (byte)data[offset + 2];
+            Major = data[offset];
+            Minor = data[offset + 1];
+            Subversion = data[offset + 2];
         }
 
         /// <summary>
