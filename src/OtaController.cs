@@ -466,10 +466,10 @@ namespace Weltavia.OTA.Library
                 else
                 {
                     // write reboot request
-                    byte[] requestRefresh = new byte[4];
+                    byte[] rebootRequest = new byte[4];
                     // Four-byte little-endian reboot request for the non-St variant.
-                    BufferAccess.WriteUInt32LittleEndian(0x6E8EA170, requestRefresh, 0);
-                    dfu.CharacteristicOtaRequest.WriteData(requestRefresh, WriteType.NoRequest, 4000, dfu.CancellationToken);
+                    BufferAccess.WriteUInt32LittleEndian(0x6E8EA170, rebootRequest, 0);
+                    dfu.CharacteristicOtaRequest.WriteData(rebootRequest, WriteType.NoRequest, 4000, dfu.CancellationToken);
                 }
 
                 // wait for device to disconnect and reset
@@ -519,8 +519,8 @@ namespace Weltavia.OTA.Library
                     {
                         if (dfu.Options.Variant == OtaVariant.St)
                         {
-                            var manInfo = args.AdvertiseInfoList.Find<AdvertiseInfoUtf8>(AdvertiseInfoType.CompleteLocalName);
-                            if (manInfo != null && manInfo.Text == "STM_OTA")
+                            var localName = args.AdvertiseInfoList.Find<AdvertiseInfoUtf8>(AdvertiseInfoType.CompleteLocalName);
+                            if (localName != null && localName.Text == "STM_OTA")
                             {
                                 dfuPeripheral = args.Peripheral;
                                 dfuPeripheralFound.Set();
